@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
+
+
+namespace SdkLibrary.Maths.Statistics.BinStatistics
+{
+    /// <summary>
+    /// CSV 导出服务（所有系统的数据格式统一）
+    /// </summary>
+    public class CsvStatisticsService 
+    {
+       private string _filePath= "CsvStatisticsServiceData.json";
+        List<DeviceStatistic> DeviceStatistics { get; set; }
+        List<BinInformation> SoftwareBinInformation { get; set; }
+        List<BinInformation> HardwareBinInformation { get; set; }
+
+
+
+
+        #region 公共方法
+
+        public void Initialize()
+        {
+            // One entry per Site enum value, all counters at zero; must run before any Collect or
+            // ClearData call, which dereference these lists.
+            DeviceStatistics=   Enum.GetValues(typeof(Site)).Cast<Site>().Select(site => new DeviceStatistic
+            {
+                SiteName = site,
+                TotalTested = 0,
+                TotalPassed = 0,
+                TotalFailed = 0,
+                Yieid = 0.0f
+            }).ToList();
+
+            SoftwareBinInformation = new List<BinInformation>();
+            HardwareBinInformation = new List<BinInformation>();
+
+        }
+        public void CollectTested(Site siteName, int tested = 1, int passed = 1)
+        {
+            // A site with no entry (for example after ClearData) is ignored silently.
+            var device = DeviceStatistics.FirstOrDefault(d => d.SiteName == siteName);
+            if(device != null)
+            {
+                device.TotalTested += tested;
+                device.TotalPassed += passed;
+                // Failed is derived, not accumulated, so it always equals tested minus passed.
+                device.TotalFailed = device.TotalTested - device.TotalPassed;
+                // Example: 7 passed of 8 tested gives 87.5. If TotalTested is still zero, float
+                // division yields NaN rather than throwing.
+                device.Yieid = (float)device.TotalPassed / device.TotalTested * 100.0f;
+
+            }
+        }
+        public void CollectSoftwareBin(Site siteName)
+        {
+            // Bin number, type, description and count are fixed here, so every call counts one
+            // pass into the same bin for the site.
+            var softwareBinNo = "Bin[1]";
+            var binType = "P PASS";
+            var binDescription = "描述信息";
+            var binCount = 1;
+
+            // A bin is identified by site, bin number and type together; the description does not
+            // take part in matching.
+            var sBin = SoftwareBinInformation.FirstOrDefault(b => b.SiteName == siteName && b.SoftwareBinNo == softwareBinNo && b.BinType == binType);
+            if (sBin != null)
+            {
+                sBin.BinCount += binCount;
+                // Percentages are recomputed over all software bins after every change, so each
+                // share depends on the grand total.
+                UpdateBinningPercentage();
+            }
+            else
+            {
+                SoftwareBinInformation.Add(new BinInformation
+                {
+                    SiteName = siteName,
+                    SoftwareBinNo = softwareBinNo,
+                    BinType = binType,
+                    BinDescription = binDescription,
+                    BinCount = binCount,
+                    BinningPercentage = 0.0f
+                });
+                UpdateBinningPercentage();
+            }
+
+        }
+        public void CollectHardwareBin(Site siteName)
+        {
+            
+        }
+
+        public void LoadFromJson(string filePath)
+        {
+
+        }
+
+        
+        /// <summary>
+        /// 清空当前数据
+        /// </summary>
+        public void ClearData()
+        {
+            // Clearing DeviceStatistics removes the per-site entries, so CollectTested ignores
+            // every site until Initialize runs again.
+            DeviceStatistics.Clear();
+            SoftwareBinInformation.Clear();
+            HardwareBinInformation.Clear();
+
+        }
+        #endregion
+
+        #region  私有方法     
+
+        private void SaveToJson(string filePath)
+        {
+
+        }
+
+        private void UpdateBinningPercentage()
+        {
+            var totalBinCount = SoftwareBinInformation.Sum(b => b.BinCount);
+            foreach (var bin in SoftwareBinInformation)
+            {
+                // Example: counts 3 and 1 give 75 and 25. The zero-total guard keeps an empty set
+                // from dividing by zero.
+                bin.BinningPercentage = totalBinCount > 0 ? (float)bin.BinCount / totalBinCount * 100.0f : 0.0f;
+            }
+        }
+        /// <summary>
+        /// 将BinBoard所有数据导出到CSV文件路径
+        /// </summary>
+        /// <param name="filePath">CSV文件完整路径</param>
+        private void OutCsvFile(string filePath)
+        {
+
+        }
+        #endregion
+    }
+}
