@@ -1,0 +1,37 @@
+using System;
+using System.Diagnostics;
+using System.Threading.Tasks;
+using Tools.CQ.LI.Maths;
+using Tools.CQ.LI.Service;
+
+namespace Example
+{
+    /// <summary>
+    /// Uses the libraries as a caller would and prints what comes back.
+    /// </summary>
+    internal static class Program
+    {
+        private static async Task Main()
+        {
+            // Simulated measurements: nozzles 1..3 at station 1, stations 1..2 with nozzle 1.
+            double[] nozzlePositions = { 10.0, 10.3, 9.8 };
+            double[] stationPositions = { 5.0, 5.2 };
+            var calibration = new CalibrationService();
+            calibration.OnLogMessage += (sender, message) => Console.WriteLine(message);
+            bool calibrated = await calibration.RunAutoCalibrationAsync(3, 2,
+                (nozzle, station) => Task.FromResult(nozzlePositions[nozzle - 1]),
+                (nozzle, station) => Task.FromResult(stationPositions[station - 1]));
+            Console.WriteLine($"Calibrated: {calibrated}; target Z of nozzle 2 at station 2, depth 1.0: {calibration.CalculateTargetZ(2, 2, 1.0):F3}");
+
+            // Three cycles of 1, 2 and 3 seconds, 0.8 s of each spent testing.
+            var statistics = new ProductStatistics();
+            for (int i = 1; i <= 3; i++)
+                statistics.SetData(i, i, 800, 1000 * i);
+            Console.WriteLine($"UnitsPerHour: {statistics.UnitsPerHour}; RecentUph: {statistics.RecentUph}; AveragePeriod: {statistics.AveragePeriod} ms");
+
+            var watch = Stopwatch.StartNew();
+            PreciseDelay.SpinWait(50);
+            Console.WriteLine($"PreciseDelay.SpinWait(50) took {watch.Elapsed.TotalMilliseconds:F2} ms");
+        }
+    }
+}
