@@ -46,5 +46,33 @@ namespace Tests
                 ProductStatistics.recentCount = 5;
             }
         }
+
+        [Fact]
+        public void LoadDataRestoresWhatSetDataSaved()
+        {
+            var saved = new ProductStatistics();
+            RunThreeCycles(saved);
+            saved.SetData(4, 3, 600, 4000);
+            // Only a loaded file sets PlanCount.
+            File.WriteAllText(ProductStatistics.dataFilePath, File.ReadAllText(ProductStatistics.dataFilePath).Replace("\"PlanCount\":0", "\"PlanCount\":100"));
+
+            var loaded = new ProductStatistics();
+            loaded.LoadData();
+            Assert.Equal(saved.AveragePeriod, loaded.AveragePeriod);
+            Assert.Equal(saved.UnitsPerHour, loaded.UnitsPerHour);
+            Assert.Equal(4000f, loaded.CycleTime);
+            Assert.Equal(600f, loaded.TestingTime);
+            Assert.Equal(3400f, loaded.MovingTime);
+            Assert.Equal(4L, loaded.TotalCount);
+            Assert.Equal(3L, loaded.GoCount);
+            Assert.Equal(100L, loaded.PlanCount);
+            Assert.Equal(0f, loaded.CurrentUPH);
+            Assert.Equal(0f, loaded.RecentUph);
+
+            ProductStatistics.dataFilePath = ProductStatistics.dataFilePath + ".missing";
+            loaded.LoadData();
+            Assert.Equal(4L, loaded.TotalCount);
+            Assert.Equal(saved.AveragePeriod, loaded.AveragePeriod);
+        }
     }
 }

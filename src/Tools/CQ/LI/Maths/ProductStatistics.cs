@@ -58,6 +58,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 平均周期时间
         /// </summary>
+        [JsonProperty]
         public float AveragePeriod
         {
             get => _averagePeriod;
@@ -76,6 +77,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 周期时间
         /// </summary>
+        [JsonProperty]
         public float CycleTime
         {
             get => _cycleTime;
@@ -90,6 +92,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 合格数量
         /// </summary>
+        [JsonProperty]
         public long GoCount
         {
             get => _goCount;
@@ -101,6 +104,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 移动时间
         /// </summary>
+        [JsonProperty]
         public float MovingTime
         {
             get => _movingTime;
@@ -110,6 +114,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 计划产量
         /// </summary>
+        [JsonProperty]
         public long PlanCount
         {
             get => _planCount;
@@ -132,6 +137,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 测试时间
         /// </summary>
+        [JsonProperty]
         public float TestingTime
         {
             get => _testingTime;
@@ -141,6 +147,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 总产量
         /// </summary>
+        [JsonProperty]
         public long TotalCount
         {
             get => _totalCount;
@@ -150,6 +157,7 @@ namespace Tools.CQ.LI.Maths
         /// <summary>
         /// 平均小时产量
         /// </summary>
+        [JsonProperty]
         public float UnitsPerHour
         {
             get => _unitsPerHour;
