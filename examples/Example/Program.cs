@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading.Tasks;
+using SdkLibrary.Maths.Statistics.BinStatistics;
 using Tools.CQ.LI.Maths;
 using Tools.CQ.LI.Service;
 
@@ -28,6 +30,18 @@ namespace Example
             for (int i = 1; i <= 3; i++)
                 statistics.SetData(i, i, 800, 1000 * i);
             Console.WriteLine($"UnitsPerHour: {statistics.UnitsPerHour}; RecentUph: {statistics.RecentUph}; AveragePeriod: {statistics.AveragePeriod} ms");
+
+            // Site 1 passed 7 of 8 into three software bins, site 2 one; site 3 got a hardware bin.
+            var binStatistics = new CsvStatisticsService();
+            binStatistics.Initialize();
+            binStatistics.CollectTested(Site.Site1, 8, 7);
+            for (int i = 0; i < 3; i++)
+                binStatistics.CollectSoftwareBin(Site.Site1);
+            binStatistics.CollectSoftwareBin(Site.Site2);
+            binStatistics.CollectHardwareBin(Site.Site3);
+            binStatistics.OutCsvFile("statistics.csv");
+            Console.WriteLine("statistics.csv:");
+            Console.Write(File.ReadAllText("statistics.csv"));
 
             var watch = Stopwatch.StartNew();
             PreciseDelay.SpinWait(50);

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text;
 using Newtonsoft.Json;
 
 
@@ -12,8 +15,11 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
     public class CsvStatisticsService 
     {
        private string _filePath= "CsvStatisticsServiceData.json";
+        [JsonProperty]
         List<DeviceStatistic> DeviceStatistics { get; set; }
+        [JsonProperty]
         List<BinInformation> SoftwareBinInformation { get; set; }
+        [JsonProperty]
         List<BinInformation> HardwareBinInformation { get; set; }
 
 
@@ -51,51 +57,31 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
                 // Example: 7 passed of 8 tested gives 87.5. If TotalTested is still zero, float
                 // division yields NaN rather than throwing.
                 device.Yieid = (float)device.TotalPassed / device.TotalTested * 100.0f;
-
+                SaveToJson(_filePath);
             }
         }
         public void CollectSoftwareBin(Site siteName)
         {
-            // Bin number, type, description and count are fixed here, so every call counts one
-            // pass into the same bin for the site.
-            var softwareBinNo = "Bin[1]";
-            var binType = "P PASS";
-            var binDescription = "描述信息";
-            var binCount = 1;
-
-            // A bin is identified by site, bin number and type together; the description does not
-            // take part in matching.
-            var sBin = SoftwareBinInformation.FirstOrDefault(b => b.SiteName == siteName && b.SoftwareBinNo == softwareBinNo && b.BinType == binType);
-            if (sBin != null)
-            {
-                sBin.BinCount += binCount;
-                // Percentages are recomputed over all software bins after every change, so each
-                // share depends on the grand total.
-                UpdateBinningPercentage();
-            }
-            else
-            {
-                SoftwareBinInformation.Add(new BinInformation
-                {
-                    SiteName = siteName,
-                    SoftwareBinNo = softwareBinNo,
-                    BinType = binType,
-                    BinDescription = binDescription,
-                    BinCount = binCount,
-                    BinningPercentage = 0.0f
-                });
-                UpdateBinningPercentage();
-            }
-
+            CollectBin(SoftwareBinInformation, siteName);
         }
         public void CollectHardwareBin(Site siteName)
         {
-            
+            CollectBin(HardwareBinInformation, siteName);
         }
 
+        /// <summary>
+        /// 从JSON文件加载数据
+        /// </summary>
         public void LoadFromJson(string filePath)
         {
-
+            // A missing file leaves the data as it is.
+            if (File.Exists(filePath))
+            {
+                // Replace, so the loaded lists take the place of the current ones instead of
+                // being appended to them.
+                JsonConvert.PopulateObject(File.ReadAllText(filePath), this,
+                    new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+            }
         }
 
         
@@ -109,34 +95,91 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
             DeviceStatistics.Clear();
             SoftwareBinInformation.Clear();
             HardwareBinInformation.Clear();
+            SaveToJson(_filePath);
+        }
 
+        /// <summary>
+        /// 将BinBoard所有数据导出到CSV文件路径
+        /// </summary>
+        /// <param name="filePath">CSV文件完整路径</param>
+        public void OutCsvFile(string filePath)
+        {
+            // Two tables in one file: the sites, then the software and hardware bins.
+            var csv = new StringBuilder();
+            csv.AppendLine("Site,TotalTested,TotalPassed,TotalFailed,Yield");
+            foreach (var device in DeviceStatistics)
+            {
+                csv.AppendLine(string.Join(",", device.SiteName, device.TotalTested, device.TotalPassed, device.TotalFailed,
+                    device.Yieid.ToString(CultureInfo.InvariantCulture)));
+            }
+            csv.AppendLine();
+            csv.AppendLine("Bin,Site,BinNo,BinType,BinDescription,BinCount,BinningPercentage");
+            foreach (var (kind, bins) in new[] { ("Software", SoftwareBinInformation), ("Hardware", HardwareBinInformation) })
+            {
+                foreach (var bin in bins)
+                {
+                    csv.AppendLine(string.Join(",", kind, bin.SiteName, bin.SoftwareBinNo, bin.BinType, bin.BinDescription, bin.BinCount,
+                        bin.BinningPercentage.ToString(CultureInfo.InvariantCulture)));
+                }
+            }
+            File.WriteAllText(filePath, csv.ToString(), Encoding.UTF8);
         }
         #endregion
 
         #region  私有方法     
 
-        private void SaveToJson(string filePath)
+        /// <summary>
+        /// Counts one bin into the software or the hardware list.
+        /// </summary>
+        private void CollectBin(List<BinInformation> binInformation, Site siteName)
         {
+            // Bin number, type, description and count are fixed here, so every call counts one
+            // pass into the same bin for the site.
+            var softwareBinNo = "Bin[1]";
+            var binType = "P PASS";
+            var binDescription = "描述信息";
+            var binCount = 1;
 
+            // A bin is identified by site, bin number and type together; the description does not
+            // take part in matching.
+            var sBin = binInformation.FirstOrDefault(b => b.SiteName == siteName && b.SoftwareBinNo == softwareBinNo && b.BinType == binType);
+            if (sBin != null)
+            {
+                sBin.BinCount += binCount;
+                // Percentages are recomputed over all bins of the list after every change, so each
+                // share depends on that list's total.
+                UpdateBinningPercentage(binInformation);
+            }
+            else
+            {
+                binInformation.Add(new BinInformation
+                {
+                    SiteName = siteName,
+                    SoftwareBinNo = softwareBinNo,
+                    BinType = binType,
+                    BinDescription = binDescription,
+                    BinCount = binCount,
+                    BinningPercentage = 0.0f
+                });
+                UpdateBinningPercentage(binInformation);
+            }
+            SaveToJson(_filePath);
         }
 
-        private void UpdateBinningPercentage()
+        private void SaveToJson(string filePath)
         {
-            var totalBinCount = SoftwareBinInformation.Sum(b => b.BinCount);
-            foreach (var bin in SoftwareBinInformation)
+            File.WriteAllText(filePath, JsonConvert.SerializeObject(this, Formatting.Indented));
+        }
+
+        private void UpdateBinningPercentage(List<BinInformation> binInformation)
+        {
+            var totalBinCount = binInformation.Sum(b => b.BinCount);
+            foreach (var bin in binInformation)
             {
                 // Example: counts 3 and 1 give 75 and 25. The zero-total guard keeps an empty set
                 // from dividing by zero.
                 bin.BinningPercentage = totalBinCount > 0 ? (float)bin.BinCount / totalBinCount * 100.0f : 0.0f;
             }
-        }
-        /// <summary>
-        /// 将BinBoard所有数据导出到CSV文件路径
-        /// </summary>
-        /// <param name="filePath">CSV文件完整路径</param>
-        private void OutCsvFile(string filePath)
-        {
-
         }
         #endregion
     }
