@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using SdkLibrary.Maths.Statistics.BinStatistics;
 using Tools.CQ.LI.Maths;
@@ -25,10 +26,22 @@ namespace Example
                 (nozzle, station) => Task.FromResult(stationPositions[station - 1]));
             Console.WriteLine($"Calibrated: {calibrated}; target Z of nozzle 2 at station 2, depth 1.0: {calibration.CalculateTargetZ(2, 2, 1.0):F3}");
 
-            // Three cycles of 1, 2 and 3 seconds, 0.8 s of each spent testing.
+            // Three cycles of 1, 2 and 3 seconds, 0.8 s of each spent testing, each uploaded to the
+            // InfluxDB stand-in that the README starts, which prints the points.
             var statistics = new ProductStatistics();
-            for (int i = 1; i <= 3; i++)
-                statistics.SetData(i, i, 800, 1000 * i);
+            using (var upload = new InfluxV2UploadService(new InfluxV2Options
+            {
+                Url = "http://127.0.0.1:8086", Org = "example", Bucket = "machines", Token = "example-token", BatchSize = 3,
+            }))
+            {
+                for (int i = 1; i <= 3; i++)
+                {
+                    statistics.SetData(i, i, 800, 1000 * i);
+                    upload.Upload(statistics);
+                }
+                // The batch is posted from a background thread, and Dispose drops what it has not taken yet.
+                Thread.Sleep(500);
+            }
             Console.WriteLine($"UnitsPerHour: {statistics.UnitsPerHour}; RecentUph: {statistics.RecentUph}; AveragePeriod: {statistics.AveragePeriod} ms");
 
             // Site 1 passed 7 of 8 into three software bins, site 2 one; site 3 got a hardware bin.
