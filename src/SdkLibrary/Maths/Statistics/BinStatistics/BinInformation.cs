@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 namespace SdkLibrary.Maths.Statistics.BinStatistics
 {
     /// <summary>
-    /// Count of one software bin on one site and its share of all software bins, in percent.
+    /// Count of one software or hardware bin on one site and its share of all bins of that kind, in percent.
     /// </summary>
     public class BinInformation
     {
