@@ -24,6 +24,13 @@ namespace Tests
             Assert.True(Elapsed(() => PreciseDelay.AdaptiveDelay(30)) >= 29);
             Assert.True(Elapsed(() => Assert.True(PreciseDelay.SpinWaitWithCancellation(20, CancellationToken.None))) >= 19);
             Assert.True(Elapsed(() => PrecisionDelay.DelayMilliseconds(20)) >= 20);
+
+            // A sleep of a whole millisecond near the end overshoots every run by tenths of one;
+            // the fastest run is the one no other thread slowed.
+            double fastest = double.MaxValue;
+            for (int i = 0; i < 9; i++)
+                fastest = Math.Min(fastest, Elapsed(() => PrecisionDelay.DelayMilliseconds(5)));
+            Assert.True(fastest < 5.1, $"fastest {fastest} ms");
         }
 
         [Fact]

@@ -46,9 +46,9 @@ namespace Tools.CQ.LI.Maths
                 // 剩余时间>200微秒时使用自旋等待
                 if (remainingTicks > Stopwatch.Frequency / 5000)
                 {
-                    // SpinOnce may eventually yield or sleep, so it is used only while plenty of
-                    // time remains.
-                    spin.SpinOnce();
+                    // SpinOnce may eventually yield, so it is used only while plenty of time remains;
+                    // -1 keeps it from sleeping a whole millisecond.
+                    spin.SpinOnce(-1);
                 }
                 else
                 {
