@@ -40,6 +40,9 @@ namespace Tests
                 Assert.Equal(2300f, statistics.MovingTime);
                 Assert.True(changes > 0);
                 Assert.True(File.Exists(ProductStatistics.dataFilePath));
+
+                statistics.SetData(0, 0, 700, 3000);
+                Assert.Equal(2000f, statistics.AveragePeriod);
             }
             finally
             {

@@ -244,8 +244,9 @@ namespace Tools.CQ.LI.Maths
             GoCount = goCount;
             TotalCount = total;
             // Running mean. Example: average 1000, total 4, cycle 2000 gives 1000 + 1000/4 = 1250.
-            // It assumes total counts from 1 by one per call; total 0 divides by zero here.
-            AveragePeriod += (cycle - AveragePeriod) / total;
+            // It assumes total counts from 1 by one per call; total 0 leaves it as it is.
+            if (total > 0)
+                AveragePeriod += (cycle - AveragePeriod) / total;
 
             // 计算小时产量 (3600秒/周期时间)
             if (cycle > 0)
@@ -255,7 +256,7 @@ namespace Tools.CQ.LI.Maths
             recentCycles.Enqueue(cycle);
             // Keeps at most recentCount entries; the queue is never empty after the enqueue, so
             // Average below cannot throw.
-            if (recentCycles.Count > recentCount)
+            while (recentCycles.Count > recentCount)
             {
                 recentCycles.Dequeue();
             }
