@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using SdkLibrary.Maths.Statistics.BinStatistics;
 using Tools.CQ.LI.Maths;
@@ -39,8 +38,6 @@ namespace Example
                     statistics.SetData(i, i, 800, 1000 * i);
                     upload.Upload(statistics);
                 }
-                // The batch is posted from a background thread, and Dispose drops what it has not taken yet.
-                Thread.Sleep(500);
             }
             Console.WriteLine($"UnitsPerHour: {statistics.UnitsPerHour}; RecentUph: {statistics.RecentUph}; AveragePeriod: {statistics.AveragePeriod} ms");
 

@@ -25,9 +25,9 @@ namespace Tools.CQ.LI.Service
             _opt = opt ?? throw new ArgumentNullException(nameof(opt));
             // Bounded queue: when full, new lines are dropped instead of growing memory.
             _queue = new BlockingCollection<string>(opt.QueueCapacity);
-            // Org and bucket go into the query string as they are; precision=ns matches the
+            // Org and bucket are escaped for the query string; precision=ns matches the
             // nanosecond timestamps BuildLine writes.
-            _writeUrl = $"{_opt.Url.TrimEnd('/')}/api/v2/write?org={_opt.Org}&bucket={_opt.Bucket}&precision=ns";
+            _writeUrl = $"{_opt.Url.TrimEnd('/')}/api/v2/write?org={WebUtility.UrlEncode(_opt.Org)}&bucket={WebUtility.UrlEncode(_opt.Bucket)}&precision=ns";
 
             _worker = new Thread(WorkerLoop) { IsBackground = true, Name = "InfluxV2Uploader" };
             _worker.Start();
@@ -72,10 +72,19 @@ namespace Tools.CQ.LI.Service
                 }
             }
 
-            // Sends what is left after the loop stops, if the worker reaches this point before
-            // Join gives up.
-            if (batch.Count > 0)
-                Flush(batch);
+            // Sends what is left after the loop stops, the lines still queued too, if the worker
+            // reaches this point before Join gives up.
+            try
+            {
+                while (_queue.TryTake(out var item))
+                    batch.Add(item);
+                if (batch.Count > 0)
+                    Flush(batch);
+            }
+            catch
+            {
+                // 吞掉以避免工作线程异常退出
+            }
         }
 
         private void Flush(List<string> batch)
@@ -173,8 +182,9 @@ namespace Tools.CQ.LI.Service
                 case float f: return f.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 case double d: return d.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 case bool b: return b ? "true" : "false";
-                // Anything else becomes a quoted string field with embedded double quotes escaped.
-                default: return "\"" + v.ToString().Replace("\"", "\\\"") + "\"";
+                // Anything else becomes a quoted string field with backslashes and double quotes
+                // escaped.
+                default: return "\"" + v.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             }
         }
 
