@@ -135,17 +135,17 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
         {
             // Bin number, type, description and count are fixed here, so every call counts one
             // pass into the same bin for the site.
-            var softwareBinNo = "Bin[1]";
+            var binNo = "Bin[1]";
             var binType = "P PASS";
             var binDescription = "描述信息";
             var binCount = 1;
 
             // A bin is identified by site, bin number and type together; the description does not
             // take part in matching.
-            var sBin = binInformation.FirstOrDefault(b => b.SiteName == siteName && b.SoftwareBinNo == softwareBinNo && b.BinType == binType);
-            if (sBin != null)
+            var bin = binInformation.FirstOrDefault(b => b.SiteName == siteName && b.SoftwareBinNo == binNo && b.BinType == binType);
+            if (bin != null)
             {
-                sBin.BinCount += binCount;
+                bin.BinCount += binCount;
                 // Percentages are recomputed over all bins of the list after every change, so each
                 // share depends on that list's total.
                 UpdateBinningPercentage(binInformation);
@@ -155,7 +155,7 @@ namespace SdkLibrary.Maths.Statistics.BinStatistics
                 binInformation.Add(new BinInformation
                 {
                     SiteName = siteName,
-                    SoftwareBinNo = softwareBinNo,
+                    SoftwareBinNo = binNo,
                     BinType = binType,
                     BinDescription = binDescription,
                     BinCount = binCount,
