@@ -284,7 +284,7 @@ namespace Tools.CQ.LI.Maths
         public IDictionary<string, object> ToJson()
         {
             // These keys become the line-protocol field names when uploaded.
-            var dict = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 ["AveragePeriod"] = AveragePeriod,
                 ["UnitsPerHour"] = UnitsPerHour,
@@ -297,7 +297,6 @@ namespace Tools.CQ.LI.Maths
                 ["GoCount"] = GoCount,
                 ["PlanCount"] = PlanCount,
             };
-            return dict;
         }
 
         // ===== 通知属性变更 =====
